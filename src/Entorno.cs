@@ -29,6 +29,8 @@ namespace Soporte
         public Action<string> Abrir;
     }
 
+    public enum Final { Correcto, Cancelado, Error }
+
     public class Resultado
     {
         public Final Final;
