@@ -9,7 +9,7 @@ namespace Soporte.Tests
     {
         public const string Clave = "AQIDBAUGBwgJCgsMDQ4PEBESExQVFhcYGRobHB0eHyA=";
 
-        private static ConfigServidor Config(string host, string relay, string api, string clave, string nombre)
+        internal static ConfigServidor Config(string host, string relay, string api, string clave, string nombre)
         {
             ConfigServidor c = new ConfigServidor();
             c.Host = host;

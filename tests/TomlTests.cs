@@ -36,11 +36,8 @@ namespace Soporte.Tests
         public void AplicarServidor_SinCarpeta_CreaElArchivoConOptions()
         {
             string ruta = Path.Combine(Dir, "nueva", "config", "RustDesk2.toml");
-            ConfigServidor c = new ConfigServidor();
-            c.Host = "soporte.ejemplo.com";
-            c.Relay = "relay.ejemplo.com";
-            c.Api = "https://api.ejemplo.com";
-            c.Clave = ConfigServidorTests.Clave;
+            ConfigServidor c = ConfigServidorTests.Config("soporte.ejemplo.com", "relay.ejemplo.com",
+                "https://api.ejemplo.com", ConfigServidorTests.Clave, ConfigServidor.NombrePorDefecto);
             Toml.AplicarServidor(ruta, c);
             Assert.Equal("rendezvous_server = ''\nnat_type = 0\nserial = 0\n\n[options]\n" +
                 "key = '" + c.Clave + "'\ncustom-rendezvous-server = 'soporte.ejemplo.com'\n" +
@@ -55,10 +52,8 @@ namespace Soporte.Tests
             File.WriteAllText(ruta, "serial = 3\n[options]\nkey = 'vieja'\notra-opcion = 'se queda'\n" +
                 "custom-rendezvous-server = 'viejo'\n'key' = 'repetida'\nrelay-server = 'se vacía'\n\n" +
                 "[otra]\napi-server = 'no se toca'\n");
-            ConfigServidor c = new ConfigServidor();
-            c.Host = "soporte.ejemplo.com";
-            c.Api = "https://api.ejemplo.com/it's";
-            c.Clave = ConfigServidorTests.Clave;
+            ConfigServidor c = ConfigServidorTests.Config("soporte.ejemplo.com", "",
+                "https://api.ejemplo.com/it's", ConfigServidorTests.Clave, ConfigServidor.NombrePorDefecto);
             Toml.AplicarServidor(ruta, c);
             Assert.Equal("serial = 3\n[options]\notra-opcion = 'se queda'\n" +
                 "key = '" + c.Clave + "'\ncustom-rendezvous-server = 'soporte.ejemplo.com'\n" +
