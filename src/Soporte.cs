@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Soporte
 {
@@ -37,9 +38,9 @@ namespace Soporte
             // afterwards.
             Normalizar();
             if (Host.Length == 0) return "Falta el servidor ID.";
-            if (!System.Text.RegularExpressions.Regex.IsMatch(Host, @"^[A-Za-z0-9\.\-_:\[\]]+$"))
+            if (!Regex.IsMatch(Host, @"^[A-Za-z0-9\.\-_:\[\]]+$"))
                 return "El servidor ID contiene caracteres no válidos. Escriba solo el nombre o la IP (y, si hace falta, el puerto), sin «http://».";
-            if (Relay.Length > 0 && !System.Text.RegularExpressions.Regex.IsMatch(Relay, @"^[A-Za-z0-9\.\-_:\[\]]+$"))
+            if (Relay.Length > 0 && !Regex.IsMatch(Relay, @"^[A-Za-z0-9\.\-_:\[\]]+$"))
                 return "El servidor Relay contiene caracteres no válidos.";
             if (Clave.Length == 0) return "Falta la clave pública del servidor.";
             try
@@ -56,7 +57,7 @@ namespace Soporte
             }
             // Api is optional. When present it needs an http or https scheme and no whitespace or
             // quotes.
-            if (Api.Length > 0 && !System.Text.RegularExpressions.Regex.IsMatch(Api, @"^https?://[^\s'""]+$"))
+            if (Api.Length > 0 && !Regex.IsMatch(Api, @"^https?://[^\s'""]+$"))
                 return "El servidor API debe empezar por «http://» o «https://».";
             // The name must be usable as a file name and is capped at 80 characters.
             if (NombreAcceso.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
@@ -159,7 +160,7 @@ namespace Soporte
         public static ConfigServidor DeCadenaExportada(string cadena)
         {
             // Las cadenas firmadas por RustDesk Server Pro llevan el JSON encriptado: no se leen aquí.
-            string c = System.Text.RegularExpressions.Regex.Replace(cadena ?? "", @"\s+", "").Trim('\uFEFF');
+            string c = Regex.Replace(cadena ?? "", @"\s+", "").Trim('\uFEFF');
             // All whitespace is removed first, so a string broken across lines still decodes.
             if (c.Length == 0) throw new FormatException("La cadena está vacía.");
             char[] inv = c.ToCharArray();
@@ -176,9 +177,9 @@ namespace Soporte
             Dictionary<string, string> d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // Only quoted string pairs are captured, and keys are matched case-insensitively. For
             // duplicate keys the last one wins. Escapes are undone with Regex.Unescape.
-            foreach (System.Text.RegularExpressions.Match m in
-                System.Text.RegularExpressions.Regex.Matches(json, "\"(\\w+)\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\""))
-                d[m.Groups[1].Value] = System.Text.RegularExpressions.Regex.Unescape(m.Groups[2].Value);
+            foreach (Match m in
+                Regex.Matches(json, "\"(\\w+)\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\""))
+                d[m.Groups[1].Value] = Regex.Unescape(m.Groups[2].Value);
 
             if (!d.ContainsKey("host") || d["host"].Trim().Length == 0)
                 throw new FormatException("La cadena no contiene los datos del servidor " +
