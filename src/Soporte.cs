@@ -17,7 +17,7 @@ namespace Soporte
     /// </summary>
     public class ConfigServidor
     {
-        public string Host = "", Relay = "", Api = "", Clave = "", NombreAcceso = "Soporte Técnico";
+        public string Host = "", Relay = "", Api = "", Clave = "", NombreAcceso = NombrePorDefecto;
         public const string NombrePorDefecto = "Soporte Técnico";
 
         public ConfigServidor Normalizar()
