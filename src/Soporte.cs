@@ -201,10 +201,10 @@ namespace Soporte
             // because base64 is case-sensitive. A missing option reads as "", so an empty Relay
             // matches an absent relay-server.
             if (opciones == null) return false;
-            return Igual(Toml.Valor(opciones, "custom-rendezvous-server"), Host, true)
-                && Igual(Toml.Valor(opciones, "key"), Clave, false)
-                && Igual(Toml.Valor(opciones, "relay-server"), Relay, true)
-                && Igual(Toml.Valor(opciones, "api-server").TrimEnd('/'), Api, true);
+            return Igual(Toml.Valor(opciones, Toml.KHost), Host, true)
+                && Igual(Toml.Valor(opciones, Toml.KClave), Clave, false)
+                && Igual(Toml.Valor(opciones, Toml.KRelay), Relay, true)
+                && Igual(Toml.Valor(opciones, Toml.KApi).TrimEnd('/'), Api, true);
         }
 
         /// <summary>
