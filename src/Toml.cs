@@ -194,7 +194,6 @@ namespace Soporte
                     l.RemoveAt(i);
                     fin--;
                 }
-                // An empty value only removes the key.
                 if (c[1].Length == 0) continue; // valor vacío: se elimina la línea
                 int pos = fin;
                 while (pos > ini + 1 && l[pos - 1].Trim().Length == 0) pos--;
